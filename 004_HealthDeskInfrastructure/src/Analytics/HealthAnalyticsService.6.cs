@@ -12,8 +12,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     /// Only the latest completed import is read. Each metric comes back as one averaged value per
     /// day, in date order.
     /// </summary>
-    public async Task<BodyAnalysis> GetBodyAnalysisAsync(
-        AnalysisPeriod period,
+    public async Task<BodyAnalysis> GetBodyAsync(
+        AnalysisPeriod? period = null,
         CancellationToken cancellationToken = default)
     {
         await EnsureDatabaseAsync(cancellationToken);
@@ -80,8 +80,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
                         : selectedWeight[^1].Value - selectedWeight[0].Value;
 
                     // Yearly summaries cover every year in the import, ignoring the selected
-                    // period, and take each metric's last daily value in that year. Height has no
-                    // column here.
+                    // period: the average and the last daily weight of that year, and the average
+                    // daily BMI, body fat and lean mass. Height has no column here.
                     var yearlySummaries = weight.Select(x => x.Date.Year)
                         .Concat(bmi.Select(x => x.Date.Year))
                         .Concat(bodyFat.Select(x => x.Date.Year))
@@ -90,10 +90,11 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
                         .OrderBy(x => x)
                         .Select(year => new BodyYearSummary(
                             year,
+                            AverageOrNull(weight.Where(x => x.Date.Year == year).Select(x => x.Value)),
                             weight.Where(x => x.Date.Year == year).LastOrDefault()?.Value,
-                            bmi.Where(x => x.Date.Year == year).LastOrDefault()?.Value,
-                            bodyFat.Where(x => x.Date.Year == year).LastOrDefault()?.Value,
-                            leanMass.Where(x => x.Date.Year == year).LastOrDefault()?.Value))
+                            AverageOrNull(bmi.Where(x => x.Date.Year == year).Select(x => x.Value)),
+                            AverageOrNull(bodyFat.Where(x => x.Date.Year == year).Select(x => x.Value)),
+                            AverageOrNull(leanMass.Where(x => x.Date.Year == year).Select(x => x.Value))))
                         .ToArray();
 
                     // Height changes rarely, so when none was recorded inside the selected period,

@@ -67,19 +67,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             await using var reader = await command.ExecuteReaderAsync(cancellationToken);
             // A row whose start date is missing or does not parse is treated like a missing
             // workout, so the method returns null rather than a summary without a date.
-            if (await reader.ReadAsync(cancellationToken) && ParseDate(reader.IsDBNull(3) ? null : reader.GetString(3)) is { } date)
+            if (await reader.ReadAsync(cancellationToken) && ReadWorkoutSummary(reader) is { } workout)
             {
-                var type = reader.IsDBNull(1) ? "Unknown" : reader.GetString(1);
-                item = new WorkoutSummaryItem(
-                    date,
-                    type,
-                    WorkoutTypeCatalog.Describe(type),
-                    reader.IsDBNull(4) ? 0 : ConvertDurationToMinutes(reader.GetDouble(4), reader.IsDBNull(5) ? null : reader.GetString(5)),
-                    reader.IsDBNull(6) ? 0 : ConvertDistanceToKm(reader.GetDouble(6), reader.IsDBNull(7) ? null : reader.GetString(7)),
-                    reader.IsDBNull(8) ? 0 : ConvertEnergyToKcal(reader.GetDouble(8), reader.IsDBNull(9) ? null : reader.GetString(9)),
-                    reader.IsDBNull(2) ? null : reader.GetString(2),
-                    reader.GetInt64(0),
-                    reader.GetInt64(10) != 0);
+                item = workout;
                 importId = reader.GetInt64(11);
                 var sourceEnd = reader.IsDBNull(12) ? null : reader.GetString(12);
                 workoutSourceEnd = ParseDate(sourceEnd);

@@ -386,7 +386,7 @@ internal static class HealthReportPdfRenderer
         if (sections.HasFlag(HealthReportSection.Body)) yield return "Körper & Zusammensetzung";
         if (sections.HasFlag(HealthReportSection.Vitals)) yield return "Vitalwerte";
         if (sections.HasFlag(HealthReportSection.Mobility)) yield return "Mobilität";
-        if (sections.HasFlag(HealthReportSection.TrendsAndYearComparison)) yield return "Regeneration & Trends";
+        if (sections.HasFlag(HealthReportSection.Recovery)) yield return "Regeneration & Trends";
     }
 
     /// <summary>

@@ -69,7 +69,7 @@ public sealed class HealthReportService : IHealthReportService
         RecoveryAnalysis? recovery = null;
         RecoveryAnalysis? recoveryPrevious = null;
 
-        if (normalized.Sections.HasFlag(HealthReportSection.Bewegung))
+        if (normalized.Sections.HasFlag(HealthReportSection.Activity))
         {
             activity = await _analytics.GetActivityAsync(normalized.Period, cancellationToken);
 
@@ -93,7 +93,7 @@ public sealed class HealthReportService : IHealthReportService
             }
         }
 
-        if (normalized.Sections.HasFlag(HealthReportSection.Herz))
+        if (normalized.Sections.HasFlag(HealthReportSection.Heart))
         {
             heart = await _analytics.GetHeartAsync(normalized.Period, cancellationToken);
 
@@ -103,7 +103,7 @@ public sealed class HealthReportService : IHealthReportService
             }
         }
 
-        if (normalized.Sections.HasFlag(HealthReportSection.Schlaf))
+        if (normalized.Sections.HasFlag(HealthReportSection.Sleep))
         {
             sleep = await _analytics.GetSleepAsync(normalized.Period, cancellationToken);
 
@@ -113,7 +113,7 @@ public sealed class HealthReportService : IHealthReportService
             }
         }
 
-        if (normalized.Sections.HasFlag(HealthReportSection.Koerper))
+        if (normalized.Sections.HasFlag(HealthReportSection.Body))
         {
             body = await _analytics.GetBodyAsync(normalized.Period, cancellationToken);
 
@@ -133,7 +133,7 @@ public sealed class HealthReportService : IHealthReportService
             }
         }
 
-        if (normalized.Sections.HasFlag(HealthReportSection.Mobilitaet))
+        if (normalized.Sections.HasFlag(HealthReportSection.Mobility))
         {
             mobility = await _analytics.GetMobilityAsync(normalized.Period, cancellationToken);
 
