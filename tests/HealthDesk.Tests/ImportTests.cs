@@ -16,7 +16,7 @@ public sealed class ImportTests
 
         var result = await new HealthImportService().ImportAsync(SampleData.Standard().WriteZip(), new SynchronousProgress(reports.Add));
 
-        Assert.Equal(25, result.RecordCount);
+        Assert.Equal(26, result.RecordCount);
         Assert.Equal(3, result.WorkoutCount);
         Assert.Equal(2, result.ActivitySummaryCount);
         Assert.Equal(12, result.TypeCount);
@@ -25,7 +25,7 @@ public sealed class ImportTests
         Assert.Empty(result.Warnings);
         Assert.Equal((1, 1, 1, 1, 7, 0), (result.RouteReferenceCount, result.RouteFileCount, result.RouteCount, result.RouteMatchedCount, result.RoutePointCount, result.RouteWarningCount));
         Assert.Equal(100, reports[^1].Percent);
-        Assert.Equal(25, reports[^1].RecordCount);
+        Assert.Equal(26, reports[^1].RecordCount);
 
         // The route is linked to the first run, with its length, climb and times.
         var training = await new HealthAnalyticsService().GetTrainingAsync();

@@ -10,18 +10,19 @@ internal static class SampleData
     public const string Run = "HKWorkoutActivityTypeRunning";
 
     public static TestExport Standard() => new TestExport()
-        // Steps: day 1 watch 1000 + 500 (phone 1400 dropped), day 2 phone only 2000, day 3 watch 3000.
+        // Steps: day 1 watch 1000 + 500 (phone 1400 dropped), day 2 phone only 1200 + 800, day 3 watch 3000.
         .Record(Steps, "Apple Watch", "1000", "count", "2024-03-01T09:00:00", version: "10.1")
         .Record(Steps, "Apple Watch", "500", "count", "2024-03-01T15:00:00", version: "10.2")
         .Record(Steps, "iPhone", "1400", "count", "2024-03-01T10:00:00")
-        .Record(Steps, "iPhone", "2000", "count", "2024-03-02T10:00:00")
+        .Record(Steps, "iPhone", "1200", "count", "2024-03-02T10:00:00")
+        .Record(Steps, "iPhone", "800", "count", "2024-03-02T11:00:00")
         .Record(Steps, "Apple Watch", "3000", "count", "2024-03-03T10:00:00", version: "10.2")
         .Record(Steps, "iPhone", "3100", "count", "2024-03-03T10:00:00")
         // Distance: the watch's 1000 m wins over the phone's 1.5 km on day 1.
         .Record("HKQuantityTypeIdentifierDistanceWalkingRunning", "Apple Watch", "1000", "m", "2024-03-01T09:00:00", version: "10.1")
         .Record("HKQuantityTypeIdentifierDistanceWalkingRunning", "iPhone", "1.5", "km", "2024-03-01T10:00:00")
         .Record("HKQuantityTypeIdentifierRestingHeartRate", "Apple Watch", "60", "count/min", "2024-03-01T06:00:00", version: "10.1")
-        .Record("HKQuantityTypeIdentifierRestingHeartRate", "Apple Watch", "58", "count/min", "2024-03-02T06:00:00", version: "10.1")
+        .Record("HKQuantityTypeIdentifierRestingHeartRate", "Apple Watch", "56", "count/min", "2024-03-02T06:00:00", version: "10.1")
         .Record("HKQuantityTypeIdentifierRestingHeartRate", "Apple Watch", "62", "count/min", "2024-03-02T18:00:00", version: "10.1")
         .Record("HKQuantityTypeIdentifierHeartRateVariabilitySDNN", "Apple Watch", "40", "ms", "2024-03-01T06:00:00", version: "10.1")
         .Record("HKQuantityTypeIdentifierVO2Max", "Apple Watch", "45", "mL/min·kg", "2024-03-02T08:00:00", version: "10.1")
