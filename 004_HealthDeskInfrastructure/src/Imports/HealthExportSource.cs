@@ -11,6 +11,7 @@ internal sealed class HealthExportSource : IDisposable
     private readonly FileStream _file;
     private readonly ZipArchive? _archive;
     private readonly ZipArchiveEntry? _exportEntry;
+    private long _exportStart;
 
     private HealthExportSource(FileStream file, ZipArchive? archive, ZipArchiveEntry? exportEntry)
     {
@@ -19,11 +20,11 @@ internal sealed class HealthExportSource : IDisposable
         _exportEntry = exportEntry;
     }
 
-    /// <summary>Size of the file the user chose; progress is measured against it.</summary>
-    public long TotalBytes => _file.Length;
+    /// <summary>Stored size of export.xml (compressed in a zip); progress is measured against it.</summary>
+    public long TotalBytes => _exportEntry?.CompressedLength ?? _file.Length;
 
-    /// <summary>How far the chosen file has been read.</summary>
-    public long BytesRead => _file.Position;
+    /// <summary>How much of the stored export.xml has been read.</summary>
+    public long BytesRead => Math.Clamp(_file.Position - _exportStart, 0, TotalBytes);
 
     /// <summary>
     /// Checks the path before anything is written: a missing file, another kind of file or a zip
@@ -59,7 +60,15 @@ internal sealed class HealthExportSource : IDisposable
     }
 
     /// <summary>The export.xml stream, read once from the start.</summary>
-    public Stream OpenExportXml() => _exportEntry?.Open() ?? _file;
+    public Stream OpenExportXml()
+    {
+        if (_exportEntry is null)
+            return _file;
+        // Opening the entry moves the file to the entry's data, where its bytes start.
+        var stream = _exportEntry.Open();
+        _exportStart = _file.Position;
+        return stream;
+    }
 
     /// <summary>
     /// The files with this extension in a folder of the export, e.g. ("workout-routes", ".gpx"),
