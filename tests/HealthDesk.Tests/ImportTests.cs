@@ -67,6 +67,20 @@ public sealed class ImportTests
     }
 
     [Fact]
+    public async Task ImportAsync_ReadsABareExportXmlWithItsFoldersBesideIt()
+    {
+        TestExport.UseFreshDatabase();
+        var folder = Directory.CreateTempSubdirectory("healthdesk-xml-").FullName;
+        System.IO.Compression.ZipFile.ExtractToDirectory(SampleData.Standard().WriteZip(), folder);
+        var xml = Path.Combine(folder, "apple_health_export", "export.xml");
+
+        var result = await new HealthImportService().ImportAsync(xml, new Progress<HealthImportProgress>());
+        var ecg = await new HealthImportService().ImportEcgAsync();
+
+        Assert.Equal((26, 1, 1), (result.RecordCount, result.RouteMatchedCount, ecg.RecordingsImported));
+    }
+
+    [Fact]
     public async Task ImportEcgAsync_StoresEachRecordingOnceInMillivolts()
     {
         TestExport.UseFreshDatabase();

@@ -18,13 +18,14 @@ internal sealed class HealthExportSource : IDisposable
         _file = file;
         _archive = archive;
         _exportEntry = exportEntry;
+        TotalBytes = exportEntry?.CompressedLength ?? file.Length;
     }
 
     /// <summary>Stored size of export.xml (compressed in a zip); progress is measured against it.</summary>
-    public long TotalBytes => _exportEntry?.CompressedLength ?? _file.Length;
+    public long TotalBytes { get; }
 
-    /// <summary>How much of the stored export.xml has been read.</summary>
-    public long BytesRead => Math.Clamp(_file.Position - _exportStart, 0, TotalBytes);
+    /// <summary>How much of the stored export.xml has been read; all of it once it is closed.</summary>
+    public long BytesRead => _file.CanSeek ? Math.Clamp(_file.Position - _exportStart, 0, TotalBytes) : TotalBytes;
 
     /// <summary>
     /// Checks the path before anything is written: a missing file, another kind of file or a zip
