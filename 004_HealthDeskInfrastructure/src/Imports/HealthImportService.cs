@@ -34,8 +34,7 @@ public sealed class HealthImportService : IHealthImportService
             cancellationToken, ("$path", Path.GetFullPath(sourcePath)), ("$now", HealthDatabaseSchema.FormatDate(DateTimeOffset.Now))));
         try
         {
-            var result = await ImportRowsAsync(connection, importId, source, progress, stopwatch, cancellationToken);
-            return result;
+            return await ImportRowsAsync(connection, importId, source, progress, stopwatch, cancellationToken);
         }
         catch
         {
