@@ -43,21 +43,23 @@ internal sealed class HealthExportSource : IDisposable
         var file = File.OpenRead(fullPath);
         if (extension == ".xml")
             return new HealthExportSource(file, null, null);
+        ZipArchive archive;
         try
         {
-            var archive = new ZipArchive(file, ZipArchiveMode.Read);
-            // export_cda.xml sits beside export.xml, so the name must match exactly.
-            var entry = archive.Entries.FirstOrDefault(x => x.Name.Equals("export.xml", StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidDataException("Die ZIP-Datei enthält keine export.xml.");
-            return new HealthExportSource(file, archive, entry);
+            archive = new ZipArchive(file, ZipArchiveMode.Read);
         }
         catch (InvalidDataException ex)
         {
             file.Dispose();
-            throw ex.Message.StartsWith("Die ZIP", StringComparison.Ordinal)
-                ? ex
-                : new InvalidDataException("Die Datei ist kein gültiges ZIP-Archiv.", ex);
+            throw new InvalidDataException("Die Datei ist kein gültiges ZIP-Archiv.", ex);
         }
+
+        // export_cda.xml sits beside export.xml, so the name must match exactly.
+        var entry = archive.Entries.FirstOrDefault(x => x.Name.Equals("export.xml", StringComparison.OrdinalIgnoreCase));
+        if (entry is not null)
+            return new HealthExportSource(file, archive, entry);
+        archive.Dispose();
+        throw new InvalidDataException("Die ZIP-Datei enthält keine export.xml.");
     }
 
     /// <summary>The export.xml stream, read once from the start.</summary>
