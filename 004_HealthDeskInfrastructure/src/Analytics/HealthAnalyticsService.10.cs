@@ -1,6 +1,7 @@
 using System.Globalization;
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;
+using HealthDesk.Infrastructure.Imports;
 
 namespace HealthDesk.Infrastructure.Analytics;
 
@@ -147,15 +148,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
                 continue;
             var start = points[startIndex];
             var end = points[i];
-            double ascent = 0, descent = 0;
-            for (var j = startIndex + 1; j <= i; j++)
-            {
-                if (points[j].ElevationMeters is not { } to || points[j - 1].ElevationMeters is not { } from)
-                    continue;
-                if (to > from) ascent += to - from;
-                else descent += from - to;
-            }
-
+            var (ascent, descent) = HealthExportReader.Climb(points, startIndex, i);
             var distance = end.DistanceFromStartKm - start.DistanceFromStartKm;
             double? minutes = start.RecordedAt is { } startTime && end.RecordedAt is { } endTime && endTime > startTime
                 ? (endTime - startTime).TotalMinutes

@@ -162,6 +162,24 @@ internal static class HealthExportReader
     }
 
     /// <summary>
+    /// Climb between points first and last of a route: the elevation gained and lost between
+    /// neighbouring points; a point without elevation adds nothing.
+    /// </summary>
+    public static (double Ascent, double Descent) Climb(IReadOnlyList<WorkoutRoutePoint> points, int first, int last)
+    {
+        double ascent = 0, descent = 0;
+        for (var i = first + 1; i <= last; i++)
+        {
+            if (points[i].ElevationMeters is not { } to || points[i - 1].ElevationMeters is not { } from)
+                continue;
+            if (to > from) ascent += to - from;
+            else descent += from - to;
+        }
+
+        return (ascent, descent);
+    }
+
+    /// <summary>
     /// Reads an ECG CSV: "key,value" header lines, then one sample per line in µV, returned in mV.
     /// </summary>
     public static ExportEcg ReadEcgCsv(Stream stream)

@@ -308,16 +308,7 @@ public sealed class HealthImportService : IHealthImportService
                 continue;
             }
 
-            // Ascent and descent add up the elevation changes between neighbouring points.
-            double ascent = 0, descent = 0;
-            for (var i = 1; i < points.Count; i++)
-            {
-                if (points[i].ElevationMeters is not { } to || points[i - 1].ElevationMeters is not { } from)
-                    continue;
-                if (to > from) ascent += to - from;
-                else descent += from - to;
-            }
-
+            var (ascent, descent) = HealthExportReader.Climb(points, 0, points.Count - 1);
             var routeId = await ExecuteAsync(connection, transaction,
                 """
                 INSERT INTO workout_routes (workout_id, source_file, start_time, end_time, point_count, distance_km, ascent_m, descent_m)
