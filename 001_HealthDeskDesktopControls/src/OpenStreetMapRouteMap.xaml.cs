@@ -292,7 +292,15 @@ public partial class OpenStreetMapRouteMap : UserControl
             }
             catch
             {
-                // Cache write failures must not block map rendering.
+                // Cache write failures must not block map rendering. A partly written tile is
+                // removed, so a later load downloads it again instead of reading a broken file.
+                try
+                {
+                    File.Delete(cacheFile);
+                }
+                catch
+                {
+                }
             }
 
             return bytes;

@@ -158,21 +158,31 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     {
         var connection = new SqliteConnection(ConnectionString);
 
-        await connection.OpenAsync(cancellationToken);
+        try
+        {
+            await connection.OpenAsync(cancellationToken);
 
-        await using var command = connection.CreateCommand();
+            await using var command = connection.CreateCommand();
 
-        // cache_size is negative, so it is read as KiB (65536 KiB, i.e. 64 MiB); mmap_size is in
-        // bytes (268435456 = 256 MiB).
-        command.CommandText = """
-            PRAGMA temp_store=MEMORY;
-            PRAGMA cache_size=-65536;
-            PRAGMA mmap_size=268435456;
-            """;
+            // cache_size is negative, so it is read as KiB (65536 KiB, i.e. 64 MiB); mmap_size is in
+            // bytes (268435456 = 256 MiB).
+            command.CommandText = """
+                PRAGMA temp_store=MEMORY;
+                PRAGMA cache_size=-65536;
+                PRAGMA mmap_size=268435456;
+                """;
 
-        await command.ExecuteNonQueryAsync(cancellationToken);
+            await command.ExecuteNonQueryAsync(cancellationToken);
 
-        return connection;
+            return connection;
+        }
+        catch
+        {
+            // The caller never receives a connection that failed to open or configure, so it is
+            // released here.
+            await connection.DisposeAsync();
+            throw;
+        }
     }
 
     private static DateOnly? ParseDateOnly(string? value)
