@@ -205,7 +205,6 @@ public partial class OpenStreetMapRouteMap : UserControl
                 var wrappedX = Mod(rawX, tileCount);
                 // Half a pixel of overlap hides hairline seams between neighbouring tiles at
                 // fractional offsets.
-                var rawYCapture = rawY;
                 var image = new Image
                 {
                     Width = TileSize + 0.5,
@@ -222,7 +221,7 @@ public partial class OpenStreetMapRouteMap : UserControl
                 // per tile.
                 _pendingTiles++;
                 LoadingBadge.Visibility = Visibility.Visible;
-                _ = PopulateTileAsync(image, _zoom, wrappedX, rawYCapture, generation, token);
+                _ = PopulateTileAsync(image, _zoom, wrappedX, rawY, generation, token);
             }
         }
     }
@@ -347,8 +346,8 @@ public partial class OpenStreetMapRouteMap : UserControl
             return;
 
         var casing = BuildRoutePolyline(left, top, Brushes.White, thickness: 6.0);
-        var fallbackBrush = System.Windows.Application.Current.TryFindResource("AccentBrush") as Brush ?? Brushes.IndianRed;
-        var route = BuildRoutePolyline(left, top, fallbackBrush, thickness: 3.2);
+        var routeBrush = System.Windows.Application.Current.TryFindResource("AccentBrush") as Brush ?? Brushes.IndianRed;
+        var route = BuildRoutePolyline(left, top, routeBrush, thickness: 3.2);
 
         Panel.SetZIndex(casing, 10);
         Panel.SetZIndex(route, 11);
@@ -450,8 +449,7 @@ public partial class OpenStreetMapRouteMap : UserControl
     {
         var newZoom = Math.Clamp(_zoom + (e.Delta > 0 ? 1 : -1), MinZoom, MaxZoom);
         if (newZoom == _zoom) return;
-        var point = e.GetPosition(this);
-        ZoomAt(newZoom, point);
+        ZoomAt(newZoom, e.GetPosition(this));
         e.Handled = true;
     }
 
@@ -498,21 +496,19 @@ public partial class OpenStreetMapRouteMap : UserControl
         latitude = Math.Clamp(latitude, -MaxMercatorLatitude, MaxMercatorLatitude);
         var scale = TileSize * Math.Pow(2, zoom);
         var x = (longitude + 180d) / 360d * scale;
-        var sinLatitude = latitude * Math.PI / 180d;
-        // Standard Web Mercator y: the variable holds latitude in radians, and ln(tan φ + sec φ)
-        // is the Mercator stretch. At latitude 0 this gives y = scale/2, the vertical middle of
-        // the world.
-        var y = (1d - Math.Log(Math.Tan(sinLatitude) + 1d / Math.Cos(sinLatitude)) / Math.PI) / 2d * scale;
+        var latitudeRadians = latitude * Math.PI / 180d;
+        // Standard Web Mercator y: ln(tan φ + sec φ) is the Mercator stretch. At latitude 0 this
+        // gives y = scale/2, the vertical middle of the world.
+        var y = (1d - Math.Log(Math.Tan(latitudeRadians) + 1d / Math.Cos(latitudeRadians)) / Math.PI) / 2d * scale;
         return new WorldPoint(x, y);
     }
 
     private static (double Latitude, double Longitude) Unproject(WorldPoint point, int zoom)
     {
         var scale = TileSize * Math.Pow(2, zoom);
-        var width = scale;
-        // X is wrapped into [0, width) so longitude stays within [-180, 180) after panning past
+        // X is wrapped into [0, scale) so longitude stays within [-180, 180) after panning past
         // the antimeridian.
-        var x = ((point.X % width) + width) % width;
+        var x = ((point.X % scale) + scale) % scale;
         var longitude = x / scale * 360d - 180d;
         var n = Math.PI - 2d * Math.PI * point.Y / scale;
         var latitude = 180d / Math.PI * Math.Atan(Math.Sinh(n));

@@ -63,7 +63,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             // LastOrDefault on them assumes the daily values arrive in date order, so "latest" is
             // the last day inside the period.
             var selectedWalking = Filter(walkingSpeed, selectedPeriod).ToArray();
-            var selectedSteps = Filter(stepLength, selectedPeriod).ToArray();
+            var selectedStepLength = Filter(stepLength, selectedPeriod).ToArray();
             var selectedAsymmetry = Filter(asymmetry, selectedPeriod).ToArray();
             var selectedDoubleSupport = Filter(doubleSupport, selectedPeriod).ToArray();
             var selectedSteadiness = Filter(steadiness, selectedPeriod).ToArray();
@@ -102,7 +102,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
                 context,
                 selectedWalking.LastOrDefault()?.Value,
                 AverageOrNull(selectedWalking.Select(x => x.Value)),
-                selectedSteps.LastOrDefault()?.Value,
+                selectedStepLength.LastOrDefault()?.Value,
                 selectedAsymmetry.LastOrDefault()?.Value,
                 selectedDoubleSupport.LastOrDefault()?.Value,
                 selectedSteadiness.LastOrDefault()?.Value,

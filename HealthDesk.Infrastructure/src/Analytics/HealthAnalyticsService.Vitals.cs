@@ -130,9 +130,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
         // the selected period by BuildTrend, using the granularity the context chose.
         return new VitalsAnalysis(
             context,
-            pairedBloodPressure.Item1,
-            pairedBloodPressure.Item2,
-            pairedBloodPressure.Item3,
+            pairedBloodPressure.Date,
+            pairedBloodPressure.FirstValue,
+            pairedBloodPressure.SecondValue,
             selectedOxygen.LastOrDefault()?.Value,
             AverageOrNull(selectedOxygen.Select(x => x.Value)),
             selectedRespiratory.LastOrDefault()?.Value,

@@ -71,8 +71,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             {
                 item = workout;
                 importId = reader.GetInt64(11);
-                var sourceEnd = reader.IsDBNull(12) ? null : reader.GetString(12);
-                workoutSourceEnd = ParseDate(sourceEnd);
+                workoutSourceEnd = ParseDate(reader.IsDBNull(12) ? null : reader.GetString(12));
             }
         }
 
@@ -110,10 +109,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             {
                 routeId = reader.GetInt64(0);
                 routeSourceFile = reader.GetString(1);
-                var start = reader.IsDBNull(2) ? null : reader.GetString(2);
-                var end = reader.IsDBNull(3) ? null : reader.GetString(3);
-                routeStart = ParseDate(start);
-                routeEnd = ParseDate(end);
+                routeStart = ParseDate(reader.IsDBNull(2) ? null : reader.GetString(2));
+                routeEnd = ParseDate(reader.IsDBNull(3) ? null : reader.GetString(3));
                 // Convert.ToInt32 throws OverflowException for a stored count above int.MaxValue
                 // instead of wrapping around.
                 pointCount = Convert.ToInt32(reader.GetInt64(4));
@@ -159,11 +156,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
                 points);
         }
 
-        var timeStart = item.StartDate;
-        var timeEnd = workoutEnd;
         // Heart rates are limited to the workout's own import and its time window, so samples from
         // other imports that overlap the same time are not mixed in.
-        var heartRates = await ReadWorkoutHeartRatesAsync(connection, importId, timeStart, timeEnd, cancellationToken);
+        var heartRates = await ReadWorkoutHeartRatesAsync(connection, importId, item.StartDate, workoutEnd, cancellationToken);
         var heartRateAverage = heartRates.Count == 0 ? (double?)null : heartRates.Average(x => x.Value);
         var heartRateMax = heartRates.Count == 0 ? (double?)null : heartRates.Max(x => x.Value);
         // Splits need route points, so a workout without GPS gets an empty list even when it has

@@ -51,20 +51,18 @@ internal static class HealthReportExportData
             overview.Add(new object[] { "Aktivität", "Ø Schritte/Tag", report.Activity.AverageStepsPerDay, "Schritte", "aktuell" });
         if (report.Training is not null)
             overview.Add(new object[] { "Training", "Workouts", report.Training.WorkoutCount, "Anzahl", "aktuell" });
-        // The pattern match only tests for a value; the cell takes the nullable property, which is
-        // non-null here because the test just passed. The same applies to the checks below.
         if (report.Heart?.AverageRestingHeartRate is { } rhr)
-            overview.Add(new object[] { "Herz & Fitness", "Ø Ruhepuls", report.Heart.AverageRestingHeartRate, "bpm", "aktuell" });
+            overview.Add(new object[] { "Herz & Fitness", "Ø Ruhepuls", rhr, "bpm", "aktuell" });
         if (report.Sleep is not null)
             overview.Add(new object[] { "Schlaf", "Ø Schlaf", report.Sleep.AverageSleepHours, "h", "aktuell" });
         if (report.Body?.LatestWeightKg is { } weight)
-            overview.Add(new object[] { "Körper", "Gewicht", report.Body.LatestWeightKg, "kg", "aktuell" });
+            overview.Add(new object[] { "Körper", "Gewicht", weight, "kg", "aktuell" });
         if (report.Vitals?.LatestOxygenPercent is { } oxygen)
-            overview.Add(new object[] { "Vitalwerte", "Sauerstoffsättigung", report.Vitals.LatestOxygenPercent, "%", "aktuell" });
+            overview.Add(new object[] { "Vitalwerte", "Sauerstoffsättigung", oxygen, "%", "aktuell" });
         if (report.Mobility?.LatestWalkingSpeedKmh is { } walkSpeed)
-            overview.Add(new object[] { "Mobilität", "Gehgeschwindigkeit", report.Mobility.LatestWalkingSpeedKmh, "km/h", "aktuell" });
+            overview.Add(new object[] { "Mobilität", "Gehgeschwindigkeit", walkSpeed, "km/h", "aktuell" });
         if (report.Recovery?.HrvAverage7Days is { } hrv)
-            overview.Add(new object[] { "Regeneration", "HRV Ø 7 Tage", report.Recovery.HrvAverage7Days, "ms", "aktuell" });
+            overview.Add(new object[] { "Regeneration", "HRV Ø 7 Tage", hrv, "ms", "aktuell" });
         sheets.Add(new XlsxSheet("Übersicht", overview));
 
         // Grouping keeps first-seen order, so current-period sections come first and each sheet
@@ -289,7 +287,7 @@ internal static class HealthReportExportData
     /// "—" or a non-finite result stays a string cell.
     /// </summary>
     private static object TryNumber(string value)
-        => double.TryParse(value, System.Globalization.NumberStyles.Any, De, out var n) && double.IsFinite(n) ? n : value;
+        => double.TryParse(value, NumberStyles.Any, De, out var n) && double.IsFinite(n) ? n : value;
 
     /// <summary>
     /// Strips the 8-character suffix " Vorjahr" (leading space included), so "Schlaf Vorjahr"

@@ -84,7 +84,7 @@ internal static class HealthReportPdfRenderer
         // used for every rule and for the table and chart widths.
         p.Line(Margin, 146, 551.28, 146, 1.2, PdfRgb.Border);
         p.Text(Margin, 169, 14, "Übersicht", bold: true);
-        var cards = new List<(string T,string V,PdfRgb C)>();
+        var cards = new List<(string Title,string Value,PdfRgb Color)>();
         if (r.Activity is not null) cards.Add(("Ø Schritte / Tag", N0(r.Activity.AverageStepsPerDay), PdfRgb.SoftRose));
         if (r.Training is not null) cards.Add(("Trainings", $"{r.Training.WorkoutCount:N0}", PdfRgb.SoftBlue));
         if (r.Heart is not null) cards.Add(("Ø Ruhepuls", Unit(r.Heart.AverageRestingHeartRate,"bpm"), PdfRgb.SoftGreen));
@@ -101,9 +101,9 @@ internal static class HealthReportPdfRenderer
             // per row.
             var col = i % 2; var row = i / 2;
             var x = Margin + col * 262; var y = 196 + row * 86;
-            p.Rect(x, y, 242, 72, cards[i].C, PdfRgb.Border, 1);
-            p.Text(x + 14, y + 15, 9, cards[i].T.ToUpperInvariant(), color: PdfRgb.Muted);
-            p.Text(x + 14, y + 34, 18, cards[i].V, bold: true);
+            p.Rect(x, y, 242, 72, cards[i].Color, PdfRgb.Border, 1);
+            p.Text(x + 14, y + 15, 9, cards[i].Title.ToUpperInvariant(), color: PdfRgb.Muted);
+            p.Text(x + 14, y + 34, 18, cards[i].Value, bold: true);
         }
         // The chapter list starts 20 pt below the last row of cards. Cards fill two columns, so 5
         // cards take 3 rows and the list starts at 196 + 3·86 + 20 = 474.

@@ -156,8 +156,7 @@ internal sealed class SimplePdfPage(double width, double height)
 
     public void Text(double x, double top, double size, string text, bool bold = false, PdfRgb? color = null)
     {
-        var fallback = PdfRgb.Text;
-        var fill = color ?? fallback;
+        var fill = color ?? PdfRgb.Text;
         // Subtracting the font size moves the baseline down so "top" is roughly the top of the
         // glyphs.
         var pdfY = _height - top - size;
@@ -171,8 +170,7 @@ internal sealed class SimplePdfPage(double width, double height)
 
     public void Line(double x1, double top1, double x2, double top2, double width = 1, PdfRgb? color = null)
     {
-        var fallback = PdfRgb.Border;
-        var stroke = color ?? fallback;
+        var stroke = color ?? PdfRgb.Border;
         _content.AppendLine("q");
         _content.AppendLine($"{F(stroke.R)} {F(stroke.G)} {F(stroke.B)} RG {F(width)} w");
         _content.AppendLine($"{F(x1)} {F(_height - top1)} m {F(x2)} {F(_height - top2)} l S");
@@ -213,8 +211,7 @@ internal sealed class SimplePdfPage(double width, double height)
             return;
         }
 
-        var fallback = PdfRgb.Accent;
-        var stroke = color ?? fallback;
+        var stroke = color ?? PdfRgb.Accent;
         _content.AppendLine("q");
         // Round caps and joins (1 J 1 j) keep sharp turns in dense traces from showing spikes.
         _content.AppendLine($"{F(stroke.R)} {F(stroke.G)} {F(stroke.B)} RG {F(width)} w 1 J 1 j");
