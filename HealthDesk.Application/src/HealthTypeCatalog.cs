@@ -4,7 +4,7 @@ namespace HealthDesk.Application;
 
 public static partial class HealthTypeCatalog
 {
-    // Benennung fehlender Typen: HKQuantityTypeIdentifierXyz → 'Xyz' – keine stillen Lücken.
+    // Naming of types not listed: HKQuantityTypeIdentifierXyz → 'Xyz', so no type is silently left out.
     private static readonly Dictionary<string, (string Name, string Category)> Known = new(StringComparer.Ordinal)
     {
         ["HKQuantityTypeIdentifierStepCount"] = ("Schritte", "Aktivität"),

@@ -6,7 +6,7 @@ namespace HealthDesk.Application;
 /// </summary>
 public static class WorkoutTypeCatalog
 {
-    // Workout-Typ ist eine lesbare Bezeichnung, kein Rohwert.
+    // The workout type is a readable label, not a raw value.
     private static readonly Dictionary<string, string> Names = new(StringComparer.Ordinal)
     {
         ["HKWorkoutActivityTypeAmericanFootball"] = "American Football",
@@ -107,11 +107,11 @@ public static class WorkoutTypeCatalog
             : identifier;
     }
 
-    /// <summary>Sportarten im Ø-Tempo-Modell: Pace min/km.</summary>
+    /// <summary>Sports shown by average pace: min/km.</summary>
     public static bool PreferPace(string identifier) =>
         identifier is "HKWorkoutActivityTypeRunning" or "HKWorkoutActivityTypeWalking" or "HKWorkoutActivityTypeHiking";
 
-    /// <summary>Sportarten im Ø-Geschwindigkeits-Modell: km/h.</summary>
+    /// <summary>Sports shown by average speed: km/h.</summary>
     public static bool PreferSpeed(string identifier) =>
         identifier is "HKWorkoutActivityTypeCycling" or "HKWorkoutActivityTypeHandCycling" or "HKWorkoutActivityTypeRowing"
             or "HKWorkoutActivityTypeCrossCountrySkiing" or "HKWorkoutActivityTypeDownhillSkiing";

@@ -15,7 +15,7 @@ public sealed record HealthImportResult
     TimeSpan Duration,
     IReadOnlyList<string> Warnings,
 
-    // 運動ルート
+    // Workout routes
     long RouteReferenceCount = 0,
     long RouteFileCount = 0,
     long RouteCount = 0,

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 namespace HealthDesk.Domain.Analytics;
 
-/// <param name="SourceCount">识别到的数据来源总数。</param>
-/// <param name="EnabledSourceCount">其中的启用数。</param>
-/// <param name="HealthTypeCount">出现过的去重「区分类型」数。</param>
-/// <param name="MultiSourceTypeCount">被 ≥ 2 个来源汇报过的「区分类型」数。</param>
-/// <param name="Sources">来源质量概览。</param>
-/// <param name="MultiSourceTypes">逐类型并集透视，按记录数降序。</param>
+/// <param name="SourceCount">The number of data sources found.</param>
+/// <param name="EnabledSourceCount">How many of them are enabled.</param>
+/// <param name="HealthTypeCount">The number of distinct health types seen.</param>
+/// <param name="MultiSourceTypeCount">The number of health types reported by two or more sources.</param>
+/// <param name="Sources">Quality overview of the sources.</param>
+/// <param name="MultiSourceTypes">Per-type view across sources, by record count descending.</param>
 public sealed record DataQualityAnalysis(
     int SourceCount,
     int EnabledSourceCount,
@@ -17,7 +17,7 @@ public sealed record DataQualityAnalysis(
     IReadOnlyList<DataSourceQualityItem> Sources,
     IReadOnlyList<MultiSourceHealthTypeItem> MultiSourceTypes)
 {
-    /// <summary>无数据时的空结果。</summary>
+    /// <summary>The empty result when there is no data.</summary>
     public static DataQualityAnalysis Empty { get; } =
         new(0, 0, 0, 0, Array.Empty<DataSourceQualityItem>(),
             Array.Empty<MultiSourceHealthTypeItem>());

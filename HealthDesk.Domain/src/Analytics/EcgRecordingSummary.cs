@@ -2,15 +2,15 @@ using System;
 
 namespace HealthDesk.Domain.Analytics;
 
-/// <summary>ECG 记录的可呈现概要。</summary>
-/// <param name="Id">内部记录 id；<c>0</c> 表示未入库。</param>
-/// <param name="RecordedAt">记录开始时间（UTC 偏移时间），未知时为 <c>null</c>。</param>
-/// <param name="Classification">Apple 心律分类，如窦性心律 / 房颤 / 标准 / 差。</param>
-/// <param name="Symptoms">记录时手表端选择的症状/自我感觉短语。</param>
-/// <param name="Device">录制设备描述。</param>
-/// <param name="SampleRateHz">采样率 Hz，未知为 <c>null</c>。</param>
-/// <param name="SampleCount">波形采样点数。</param>
-/// <param name="SourceFile">源文件名。</param>
+/// <summary>Displayable summary of an ECG recording.</summary>
+/// <param name="Id">Internal recording id; <c>0</c> means not stored.</param>
+/// <param name="RecordedAt">Start of the recording (with its UTC offset), <c>null</c> when unknown.</param>
+/// <param name="Classification">Apple's rhythm classification, such as sinus rhythm, atrial fibrillation or poor recording.</param>
+/// <param name="Symptoms">Symptoms or feelings chosen on the watch while recording.</param>
+/// <param name="Device">Description of the recording device.</param>
+/// <param name="SampleRateHz">Sample rate in Hz, <c>null</c> when unknown.</param>
+/// <param name="SampleCount">Number of waveform samples.</param>
+/// <param name="SourceFile">Name of the source file.</param>
 public sealed record EcgRecordingSummary(
     long Id,
     DateTimeOffset? RecordedAt,
@@ -21,9 +21,9 @@ public sealed record EcgRecordingSummary(
     int SampleCount,
     string SourceFile)
 {
-    /// <summary>本机时间文本，未知时 <c>—</c>。</summary>
+    /// <summary>Local time as text, <c>—</c> when unknown.</summary>
     public string RecordedAtText => RecordedAt?.LocalDateTime.ToString("g") ?? "—";
 
-    /// <summary>采样率文本，如 512 Hz；未知时 <c>—</c>。</summary>
+    /// <summary>Sample rate as text, such as 512 Hz; <c>—</c> when unknown.</summary>
     public string SampleRateText => SampleRateHz is double hz ? $"{hz:N0} Hz" : "—";
 }

@@ -1,7 +1,7 @@
 namespace HealthDesk.Domain.Analytics;
 
-/// <summary>从 UI 写回去重首选偏好的一条更改。</summary>
-/// <param name="FamilyId">被修改的 <see cref="HealthTypeFamily.FamilyId"/>。</param>
-/// <param name="Priority">该来源的优先级（越小越优先）。</param>
-/// <param name="IsEnabled">该来源是否启用。</param>
+/// <summary>One change to the source preferences, written back from the UI.</summary>
+/// <param name="FamilyId">The id of the source family that is changed.</param>
+/// <param name="Priority">The priority of this source (smaller wins).</param>
+/// <param name="IsEnabled">Whether this source is enabled.</param>
 public sealed record SourcePreferenceUpdate(long FamilyId, int Priority, bool IsEnabled);

@@ -6,27 +6,24 @@ using Microsoft.Data.Sqlite;
 namespace HealthDesk.Infrastructure.Analytics;
 
 /// <summary>
-/// Service d’analyse santé.
+/// Health analytics service.
 /// </summary>
 public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
 {
     private readonly SemaphoreSlim _initializeGate = new(1, 1);
     private readonly SemaphoreSlim _cacheBuildGate = new(1, 1);
 
-    // Verrou utilisé pour remplir les tables matérialisées.
-    private readonly SemaphoreSlim _materializedCacheGate = new(1, 1);
-
-    // Verrou utilisé pour remplir les caches Data Quality.
+    // Lock used to fill the data quality caches.
     private readonly SemaphoreSlim _dataQualityCacheGate = new(1, 1);
 
     /// <summary>
-    /// Construit un couple de séries datées à partir de deux séries triées.
+    /// Builds a dated pair from two sorted series.
     ///
-    /// Algorithme :
-    /// 1. on indexe les valeurs de la seconde série par date ;
-    /// 2. on remonte la première série depuis la fin ;
-    /// 3. on retourne la première paire exacte trouvée ;
-    /// 4. si aucune paire exacte n’est trouvée, on retombe sur les dernières valeurs disponibles, sans date.
+    /// Algorithm:
+    /// 1. the values of the second series are indexed by date;
+    /// 2. the first series is walked back from its end;
+    /// 3. the first exact pair found is returned;
+    /// 4. if no exact pair is found, the last available values are returned, without a date.
     /// </summary>
     private static (DateOnly? Date, double? FirstValue, double? SecondValue) FindLatestCommonPair(
         IReadOnlyList<DailyMetric> first,
@@ -55,9 +52,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Moyenne robuste :
-    /// - ignore NaN et Infinity ;
-    /// - retourne null s’il ne reste rien.
+    /// Robust average:
+    /// - ignores NaN and Infinity;
+    /// - returns null if nothing is left.
     /// </summary>
     private static double? AverageOrNull(IEnumerable<double> values)
     {
@@ -71,7 +68,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Retrouve l’identifiant d’un type de donnée santé depuis son identifier technique.
+    /// Looks up the id of a health data type from its technical identifier.
     /// </summary>
     private static async Task<long?> GetHealthTypeIdAsync(
         SqliteConnection connection,
@@ -95,7 +92,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Retrouve le dernier import terminé avec succès.
+    /// Finds the latest successfully completed import.
     /// </summary>
     private static async Task<long?> GetLatestCompletedImportIdAsync(
         SqliteConnection connection,
@@ -117,7 +114,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Initialise la base via HealthDataStore lors du premier accès.
+    /// Initializes the database through HealthDataStore on first access.
     /// </summary>
     private async Task EnsureDatabaseAsync(CancellationToken cancellationToken)
     {
@@ -128,12 +125,12 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             return;
         }
 
-        // Empêche deux initialisations simultanées sur le premier lancement.
+        // Prevents two simultaneous initializations on the first run.
         await _initializeGate.WaitAsync(cancellationToken);
 
         try
         {
-            // Vérification double après verrou.
+            // Checked again after taking the lock.
             if (_databaseInitialized)
             {
                 return;
@@ -149,9 +146,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Ouvre une connexion SQLite.
-    /// 
-    /// On ajoute quelques PRAGMA de lecture rapide après ouverture.
+    /// Opens a SQLite connection.
+    ///
+    /// A few PRAGMAs for fast reading are set after opening.
     /// </summary>
     private async Task<SqliteConnection> OpenConnectionAsync(
         CancellationToken cancellationToken)
@@ -214,8 +211,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Convertit les durées source en minutes.
-    /// Les unités non reconnues sont conservées telles quelles.
+    /// Converts source durations to minutes.
+    /// Unrecognized units are kept as they are.
     /// </summary>
     private static double ConvertDurationToMinutes(
         double value,
@@ -231,7 +228,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Convertit les distances source en kilomètres.
+    /// Converts source distances to kilometres.
     /// </summary>
     private static double ConvertDistanceToKm(
         double value,
@@ -249,8 +246,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Convertit les énergies source en kcal.
-    /// Les valeurs en kJ ou en J sont converties, les autres sont conservées.
+    /// Converts source energies to kcal.
+    /// Values in kJ or J are converted, the others are kept.
     /// </summary>
     private static double ConvertEnergyToKcal(
         double value,
@@ -267,7 +264,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
     }
 
     /// <summary>
-    /// Normalise le stage sommeil à partir du suffixe de la valeur source
+    /// Normalizes the sleep stage from the suffix of the source value
     /// (AsleepCore, AsleepDeep, AsleepREM, Awake, InBed, Asleep, AsleepUnspecified).
     /// </summary>
     private static SleepStage ParseSleepStage(string value)
@@ -280,9 +277,8 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
         if (value.EndsWith("AsleepREM", StringComparison.OrdinalIgnoreCase)) return SleepStage.Rem;
         if (value.EndsWith("Awake", StringComparison.OrdinalIgnoreCase)) return SleepStage.Awake;
         if (value.EndsWith("InBed", StringComparison.OrdinalIgnoreCase)) return SleepStage.InBed;
-        // The "AsleepUnspecified" test never matches here, because a value ending in it has
-        // already returned Core, Deep or REM only if those suffixes match, and otherwise it still
-        // ends in neither "Asleep" nor the others; the first check handles plain "Asleep".
+        // Plain "Asleep" matches the first test; "AsleepUnspecified" ends in neither of the
+        // suffixes above, so the second test catches it.
         if (value.EndsWith("Asleep", StringComparison.OrdinalIgnoreCase) ||
             value.EndsWith("AsleepUnspecified", StringComparison.OrdinalIgnoreCase))
         {
