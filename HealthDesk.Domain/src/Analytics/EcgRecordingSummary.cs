@@ -1,5 +1,3 @@
-using System;
-
 namespace HealthDesk.Domain.Analytics;
 
 /// <summary>Displayable summary of an ECG recording.</summary>

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Runtime.ExceptionServices;
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;

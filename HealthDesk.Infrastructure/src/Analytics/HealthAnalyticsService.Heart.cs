@@ -1,10 +1,5 @@
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace HealthDesk.Infrastructure.Analytics;
 

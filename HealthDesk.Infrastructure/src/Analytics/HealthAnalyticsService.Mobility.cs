@@ -1,11 +1,5 @@
-using System.Data;
-using System.Data.Common;
-using System.IO.Compression;
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;
-using HealthDesk.Infrastructure.Database;
-using HealthDesk.Infrastructure.Imports;
-using Microsoft.Data.Sqlite;
 
 namespace HealthDesk.Infrastructure.Analytics;
 

@@ -1,6 +1,5 @@
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;
-using Microsoft.Data.Sqlite;
 
 namespace HealthDesk.Infrastructure.Analytics;
 

@@ -1,9 +1,5 @@
-using System.IO.Compression;
-using System.Text;
-using HealthDesk.Application;
 using HealthDesk.Application.Analytics;
 using HealthDesk.Domain.Analytics;
-using Microsoft.Data.Sqlite;
 
 namespace HealthDesk.Infrastructure.Analytics;
 

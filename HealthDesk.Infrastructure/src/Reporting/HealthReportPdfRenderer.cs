@@ -1,9 +1,6 @@
 using HealthDesk.Domain.Analytics;
 using HealthDesk.Domain.Reports;
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 
 namespace HealthDesk.Infrastructure.Reporting;
 
