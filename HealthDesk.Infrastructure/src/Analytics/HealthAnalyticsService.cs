@@ -70,15 +70,15 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             .Concat(distance.Select(x => x.Date.Year))
             .Concat(summaries.Select(x => x.Date.Year)).Distinct().OrderBy(x => x).Select(year =>
             {
-                var periodSteps = steps.Where(x => x.Date.Year == year).ToArray();
-                var periodDistance = distance.Where(x => x.Date.Year == year).ToArray();
-                var periodSummaries = summaries.Where(x => x.Date.Year == year).ToArray();
+                var yearSteps = steps.Where(x => x.Date.Year == year).ToArray();
+                var yearDistance = distance.Where(x => x.Date.Year == year).ToArray();
+                var yearSummaries = summaries.Where(x => x.Date.Year == year).ToArray();
                 return new ActivityYearSummary(
                     year,
-                    periodSteps.Length == 0 ? 0 : periodSteps.Average(x => x.Value),
-                    periodDistance.Sum(x => x.Value),
-                    periodSummaries.Sum(x => x.ActiveEnergyKcal),
-                    periodSummaries.Sum(x => x.ExerciseMinutes) / 60d);
+                    yearSteps.Length == 0 ? 0 : yearSteps.Average(x => x.Value),
+                    yearDistance.Sum(x => x.Value),
+                    yearSummaries.Sum(x => x.ActiveEnergyKcal),
+                    yearSummaries.Sum(x => x.ExerciseMinutes) / 60d);
             }).ToArray();
         return new ActivityAnalysis(
             context,
@@ -126,19 +126,19 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
         // Type summaries for the period use all workouts, not the filtered type, so the type
         // breakdown stays complete while one sport is selected.
         var periodTypeSummaries = BuildTrainingTypeSummaries(allWorkouts.Where(x => IsInPeriod(ToDateOnly(x), selected)));
-        var paceLabel = string.Empty;
-        var paceUnit = string.Empty;
-        IReadOnlyList<MetricPoint> paceTrend = [];
+        var performanceLabel = string.Empty;
+        var performanceUnit = string.Empty;
+        IReadOnlyList<MetricPoint> performanceTrend = [];
         if (normalizedActivityType is not null)
         {
             var preferPace = WorkoutTypeCatalog.PreferPace(normalizedActivityType);
             var preferSpeed = WorkoutTypeCatalog.PreferSpeed(normalizedActivityType);
             if (preferPace || preferSpeed)
             {
-                paceLabel = preferPace ? "Pace" : "Ø Geschwindigkeit";
-                paceUnit = preferPace ? " min/km" : " km/h";
+                performanceLabel = preferPace ? "Pace" : "Ø Geschwindigkeit";
+                performanceUnit = preferPace ? " min/km" : " km/h";
                 // The trend gets every workout of the type and applies the period filter itself.
-                paceTrend = BuildWorkoutPerformanceTrend(workouts, selected, context.Granularity, preferPace);
+                performanceTrend = BuildWorkoutPerformanceTrend(workouts, selected, context.Granularity, preferPace);
             }
         }
         return new TrainingAnalysis(
@@ -151,9 +151,9 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
             periodWorkouts.Sum(x => x.EnergyKcal),
             BuildTrend(workouts, ToDateOnly, _ => 1d, selected, context.Granularity, TrendAggregation.Sum),
             BuildTrend(workouts, ToDateOnly, x => x.DistanceKm, selected, context.Granularity, TrendAggregation.Sum),
-            paceTrend,
-            paceLabel,
-            paceUnit,
+            performanceTrend,
+            performanceLabel,
+            performanceUnit,
             years,
             typeSummaries,
             periodTypeSummaries,

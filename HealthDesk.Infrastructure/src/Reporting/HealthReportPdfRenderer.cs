@@ -33,13 +33,13 @@ internal static class HealthReportPdfRenderer
         if (rate <= 0) rate = 512d;
         // Each strip covers ten seconds of samples. At 512 Hz that is 5120 samples per strip; the
         // Max keeps it at least 1 even for tiny rates.
-        var perPage = Math.Max(1, (int)Math.Round(rate * 10d));
+        var samplesPerStrip = Math.Max(1, (int)Math.Round(rate * 10d));
         // This is the number of ten-second strips. It is at least 1, so an empty recording still
         // gets one page with an empty grid. For example, 30000 samples at 512 Hz gives ceil(30000
         // / 5120) = 6 strips.
-        var total = Math.Max(1, (int)Math.Ceiling(details.Samples.Count / (double)perPage));
+        var stripCount = Math.Max(1, (int)Math.Ceiling(details.Samples.Count / (double)samplesPerStrip));
         // There are three strips per page, so 6 strips make 2 pages and 7 strips make 3.
-        var pages = (int)Math.Ceiling(total / 3d);
+        var pages = (int)Math.Ceiling(stripCount / 3d);
         // One vertical scale is shared by every strip so they stay comparable. It is the largest
         // absolute value plus 15 % headroom: a 1.0 mV peak gives 1.15. The scale never drops below
         // 0.2 mV, so flat or near-zero signals are not blown up. With no samples it is 0.5.
@@ -56,9 +56,9 @@ internal static class HealthReportPdfRenderer
             {
                 var segment = p * 3 + i;
                 // The last page can hold fewer than three strips.
-                if (segment >= total) break;
-                var start = segment * perPage;
-                var end = Math.Min(details.Samples.Count, start + perPage);
+                if (segment >= stripCount) break;
+                var start = segment * samplesPerStrip;
+                var end = Math.Min(details.Samples.Count, start + samplesPerStrip);
                 // Each strip slot is 220 pt tall: 170 pt of grid plus room for the time label
                 // above it.
                 var top = 126 + i * 220;
