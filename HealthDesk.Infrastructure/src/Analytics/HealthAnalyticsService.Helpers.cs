@@ -300,7 +300,7 @@ public sealed partial class HealthAnalyticsService : IHealthAnalyticsService
 
     private sealed record SleepInterval(DateOnly Date, long SourceId, SleepStage Stage, double Minutes);
 
-    private sealed partial record SleepSourceNight(
+    private sealed record SleepSourceNight(
         long SourceId,
         double AsleepMinutes,
         double AwakeMinutes,
